@@ -60,7 +60,7 @@ namespace TeldeRa
         protected int[] m_sensor_scan_indeces;
         protected bool m_static_encoder = false;
         protected bool m_buffers_exceeded = false;
-        protected Matrix m_registration;
+        protected Matrix m_registration = Matrix.Identity;
         protected AutoResetEvent ScanEvent;
         protected AutoResetEvent ScanComplete;
         protected double m_exposure_time;
@@ -73,7 +73,7 @@ namespace TeldeRa
         private string m_sensor_location;
 
 
-        private Matrix m_registration_motors;
+        private Matrix m_registration_motors = Matrix.Identity;
 
 
         #endregion
@@ -104,9 +104,8 @@ namespace TeldeRa
             m_exposure_time = m_settings.m_settings.GetDouble(device + "_Sensor_Settings", "ExposureTime", 0.0008, true);
             m_min_location = m_settings.m_settings.GetInt(device + "_Sensor_Settings", "MinXLocation", -90000, true);
             m_max_location = m_settings.m_settings.GetInt(device + "_Sensor_Settings", "MaxXLocation", 90000, true);
-            // Integer division before the assignment truncates: the defaults give 180000 / 199 =
-            // 904 rather than 904.52.
-            m_track_spacing = (m_max_location - m_min_location) / (m_num_tracks - 1);
+            // The defaults give 180000 / 199 = 904.52.
+            m_track_spacing = (double)(m_max_location - m_min_location) / (m_num_tracks - 1);
             ScanEvent = new AutoResetEvent(false);
             ScanComplete = new AutoResetEvent(false);
             m_event_manager = Util.Util.EventManagerFactory.GetEventManager();
@@ -530,9 +529,8 @@ namespace TeldeRa
                             int track_num = (int)((int)((x_trans - min_x_transformed) / m_track_spacing));
 
 
-                            // Flips the track order; a point at the minimum maps to m_num_tracks
-                            // and is dropped by the range check.
-                            track_num = m_num_tracks - track_num;
+                            // Flips the track order; a point at the minimum maps to the last track.
+                            track_num = m_num_tracks - 1 - track_num;
                             if (track_num < 0 || track_num >= m_num_tracks) { continue; }
 
                             double y_trans = (transform.M21 * temp_x[j]) + (transform.M22 * temp_y[j]) + transform.OffsetY;

@@ -194,9 +194,8 @@ namespace TeldeRa
             m_exposure_time = m_settings.m_settings.GetDouble(device + "_Sensor_Settings", "ExposureTime", 0.0008, true);
             m_min_location = m_settings.m_settings.GetInt(device + "_Sensor_Settings", "MinXLocation", -90000, true);
             m_max_location = m_settings.m_settings.GetInt(device + "_Sensor_Settings", "MaxXLocation", 90000, true);
-            // Integer division before the assignment drops any fraction: with the defaults
-            // (-90000..90000, 200 tracks) this is 180000 / 199 = 904, not 904.52.
-            m_track_spacing = (m_max_location - m_min_location) / (m_num_tracks - 1);
+            // With the defaults (-90000..90000, 200 tracks) this is 180000 / 199 = 904.52.
+            m_track_spacing = (double)(m_max_location - m_min_location) / (m_num_tracks - 1);
             ScanEvent = new AutoResetEvent(false);
             ScanComplete = new AutoResetEvent(false);
             m_processing_thread.Start();
@@ -278,8 +277,8 @@ namespace TeldeRa
             {
                 for (int temp_scan_count = 0; temp_scan_count < temp_scans; temp_scan_count++)
                 {
-                    // A block is only added to the list once it is full and another column needs
-                    // room, so the final block, full or partial, is never added.
+                    // A block is added to the list once it is full and another column needs room;
+                    // the final block, full or partial, is added after the loop.
                     if (temp_counter >= m_profiles_per_block)
                     {
                         buffers.Add(temp_buffer);
@@ -319,8 +318,9 @@ namespace TeldeRa
                 }
             }
             catch { }
+            buffers.Add(temp_buffer);
             // This replaces the num_buffers-sized array made above; the replay queue length is the
-            // number of full blocks, not num_buffers.
+            // number of blocks, not num_buffers.
             m_xy_buffer_queue = buffers.ToArray();
 
             // The first tick comes after exposure * block size * 100 ms (0.0008 * 100 * 100 = 8 ms

@@ -1,4 +1,4 @@
-using BrivalinSetting;
+using BytewiseSetting;
 using ManagedCalibration;
 using ScanDataLib;
 using System;
@@ -36,7 +36,7 @@ namespace TeldeRa
         /// <summary>
         /// Settings dictionary set in the GetInstance method
         /// </summary>
-        private BrivalinSettingsTemplateImp m_settings;
+        private BytewiseSettingsTemplateImp m_settings;
         /// <summary>
         /// Callback given to each sensor used to update main display.
         /// </summary>
@@ -117,7 +117,7 @@ namespace TeldeRa
         /// <param name="out_scan"> sent up on complete dataset </param>
         /// <param name="encoder_positions"> The provided encoder positions ISensorPosition -> double GetXEncoderPosition() and double GetYEncoderPosition() </param>
         public SensorManager(
-            BrivalinSettingsTemplateImp settings,
+            BytewiseSettingsTemplateImp settings,
             NewProfileDelegate new_profile,
             SensorManagerError error,
             ScanComplete out_scan,
@@ -283,8 +283,7 @@ namespace TeldeRa
                 // A key that is not in INDEX leaves sensor_index at 0, so that sensor is stored in
                 // the BOTTOM slot.
                 SensorNumber.INDEX.TryGetValue(entry.Key, out sensor_index);
-                // Sensors are created in parallel. m_connected_sensors, null_count and status_desc
-                // are incremented or written from several tasks without a lock.
+                // Sensors are created in parallel, so the counts are incremented atomically.
                 var task = Task.Run(() =>
                 {
                     try
@@ -308,7 +307,7 @@ namespace TeldeRa
                         status_desc = "Sensor " + new_sensor.SerialNumber + " Initialized";
                         Logger.Log.LogMessage(status_desc, DateTime.Now);
                         m_sensors[sensor_index] = new_sensor;
-                        m_connected_sensors++;
+                        Interlocked.Increment(ref m_connected_sensors);
 
                     }
                     catch (Exception e)
@@ -317,7 +316,7 @@ namespace TeldeRa
                         Logger.Log.LogError(status_desc, e.StackTrace);
                         Error(sensor_index, "04");
                         m_sensors[sensor_index] = null;
-                        null_count++;
+                        Interlocked.Increment(ref null_count);
                     }
                     return;
                 });
@@ -498,16 +497,18 @@ namespace TeldeRa
                 }
             }
             var new_scan = new_data.FillScanUsingEncoder(encoder_data, m_expected_length);
+            bool complete;
             lock (m_data_set)
             {
                 m_start_encoder_values[new_scan.SensorPosition] = encoder_data[0];
                 m_data_set.SetScanData(new_scan);
                 m_scans_done++;
+                // Only the sensor that brings the count up to m_connected_sensors synchronises the
+                // data set and reports it.
+                complete = m_scans_done == m_connected_sensors;
             }
 
-            // This count is read outside the lock. Only the sensor that brings it up to
-            // m_connected_sensors synchronises the data set and reports it.
-            if (m_scans_done == m_connected_sensors)
+            if (complete)
             {
                 m_data_set.SyncronizeScanData(this.m_start_encoder_values, this.m_settings.EncoderTicksPerRev);
                 m_scan_done(m_data_set);

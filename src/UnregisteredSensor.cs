@@ -1,4 +1,4 @@
-using BrivalinSetting;
+using BytewiseSetting;
 using ManagedCalibration;
 using ScanDataLib;
 using System;
@@ -17,13 +17,13 @@ namespace TeldeRa
     /// Unregistered version of the sensor using callbacks instead of sequencing
     /// Warning: this class is disused and is left in the program for speed comparison studies
     /// </summary>
-    public class UnregisteredSensor : BrivalinSensor
+    public class UnregisteredSensor : BytewiseSensor
     {
         private bool m_calibration_file_exixts;
         private string m_sensor_camera_serial = string.Empty;
         private int m_encoder_for_direction;
 
-        public UnregisteredSensor(string ipaddress, BrivalinSettingsTemplateImp settings, ISensorPosition encoder_position, int profile_per_block, int index)
+        public UnregisteredSensor(string ipaddress, BytewiseSettingsTemplateImp settings, ISensorPosition encoder_position, int profile_per_block, int index)
             : base(ipaddress, settings, encoder_position, profile_per_block, index)
         {
         }
@@ -416,7 +416,7 @@ namespace TeldeRa
                                 // X is binned into tracks of m_track_spacing width, with the track
                                 // order reversed. Bins outside 0 to m_num_tracks-1 are dropped.
                                 int new_col = (int)((Xs[col] - fov_range_min) / m_track_spacing);
-                                new_col = m_num_tracks - new_col;
+                                new_col = m_num_tracks - 1 - new_col;
                                 if (new_col >= 0 && new_col < m_num_tracks)
                                 {
                                     // The data is stored track-major: the cell for track t and
