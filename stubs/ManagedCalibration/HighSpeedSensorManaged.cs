@@ -188,15 +188,17 @@ namespace ManagedCalibration
                     Thread.Sleep(1);
                     continue;
                 }
+                var surface = Surface;
                 for (int p = 0; p < buffer.rows(); p++)
                 {
                     buffer.position()[p] = m_encoder;
                     buffer.columns()[p] = m_points;
+                    int* xs = buffer.x(p);
+                    int* ys = buffer.y(p);
                     for (int i = 0; i < m_points; i++)
                     {
-                        int x = -100000 + (int)(200000L * i / (m_points - 1));
-                        buffer.x(p)[i] = x;
-                        buffer.y(p)[i] = Surface(m_encoder, x);
+                        xs[i] = -100000 + (int)(200000L * i / (m_points - 1));
+                        ys[i] = surface(m_encoder, xs[i]);
                     }
                     m_encoder = (m_encoder + TicksPerProfile) % TicksPerRevolution;
                 }
