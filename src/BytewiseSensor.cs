@@ -577,6 +577,7 @@ namespace TeldeRa
         public void StartScan(int encoder_ticks)
         {
             m_cancelled = false;
+            m_buffers_exceeded = false;
             m_scan_length = encoder_ticks;
             ScanEvent.Set();
         }

@@ -325,12 +325,28 @@ namespace TeldeRa.Tests
 
         [Theory]
         [InlineData("", 0, "08", "SENSOR_STATIC_ENCODER")]
-        [InlineData("ScanBuffers=5", 4, "09", "SENSOR_SCAN_BUFFER_EXCEEDED")]
         [InlineData("ScanTimeOut=50", 4, "05", "SENSOR_TIMEOUT_ERROR")]
         public void ScanFaultsAreReported(string general, int ticks_per_profile, string code, string status)
         {
             HighSpeedSensorManaged.TicksPerProfile = ticks_per_profile;
             Assert.True(Start<BytewiseSensor>(Settings(general, "Bottom_IP=127.0.0.10")));
+            AssertScanFault(code, status);
+        }
+
+        [Fact]
+        public void BufferOverrunIsReportedAndTheNextScanThatFitsSucceeds()
+        {
+            Assert.True(Start<BytewiseSensor>(Settings("ScanBuffers=5", "Bottom_IP=127.0.0.10")));
+            AssertScanFault("09", "SENSOR_SCAN_BUFFER_EXCEEDED");
+            m_collections.Clear();
+            m_errors.Clear();
+            HighSpeedSensorManaged.TicksPerProfile = 20;
+            Assert.Equal(1000, Scan().GetScanData(0).Columns);
+            Assert.Empty(m_errors);
+        }
+
+        private void AssertScanFault(string code, string status)
+        {
             m_manager.StartScan(4000);
             Assert.True(WaitFor(() => m_collections.Count == 1 && m_errors.Count == 1));
             Assert.Equal(new[] { false }, m_collections);
