@@ -349,7 +349,7 @@ namespace TeldeRa
 
                         if (m_scan_direction < 0 && m_end_tire_encoder > 0)
                         {
-                            m_end_encoder = m_encoder_ticks_per_rev - m_end_encoder;
+                            m_end_tire_encoder = m_encoder_ticks_per_rev - m_end_tire_encoder;
                         }
                         else
                         {
@@ -444,12 +444,14 @@ namespace TeldeRa
                     }
 
                     // Short pause before returning buffers to the driver after it was told to
-                    // cancel them.
+                    // cancel them. A static encoder or an overrun cancelled the driver's queue, so
+                    // every allocated buffer goes back; after a timeout the driver still holds those
+                    // this scan did not take.
                     Thread.Sleep(100);
 
-                    for (int i = 0; i < m_scan_buffers.Count; i++)
+                    foreach (var buffer in result_ok ? m_xy_buffers : m_scan_buffers)
                     {
-                        m_sensor.AddXYBufferCallback(m_scan_buffers[i]);
+                        m_sensor.AddXYBufferCallback(buffer);
                     }
                     m_scan_buffers.Clear();
 
@@ -563,10 +565,12 @@ namespace TeldeRa
                 Marshal.FreeHGlobal((IntPtr)temp_I);
 
                 ScanDone(scan_data, encoder_values.ToArray());
-                // Returns every allocated buffer to the driver, not only those used in this scan.
-                for (int i = 0; i < m_xy_buffers.Count; i++)
+                // The end of the scan cancelled the driver's queue, so every allocated buffer goes
+                // back; after a Cancel or an SL4 scan the driver still holds those this scan did not
+                // take, and only the scan's own go back.
+                foreach (var buffer in m_cancelled || m_settings.SL4 ? m_scan_buffers : m_xy_buffers)
                 {
-                    m_sensor.AddXYBufferCallback(m_xy_buffers[i]);
+                    m_sensor.AddXYBufferCallback(buffer);
                 }
 
                 m_scan_buffers.Clear();

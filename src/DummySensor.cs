@@ -188,6 +188,7 @@ namespace TeldeRa
             m_ip = ipaddress;
             string device = Enum.GetName(typeof(SensorAttributes.SensorLocationIndex), m_sensor_index);
 
+            m_encoder_ticks_per_rev = m_settings.EncoderTicksPerRev;
             m_scan_timeout = m_settings.ScanTimeOut;
             m_num_tracks = m_settings.m_settings.GetInt(device + "_Sensor_Settings", "NumOfTracks", 200, true);
             m_encoder_divisor = m_settings.EncoderDivisor;

@@ -265,7 +265,7 @@ namespace TeldeRa
                     }
                     if (m_scan_direction < 0 && m_end_tire_encoder > 0)
                     {
-                        m_end_encoder = m_encoder_ticks_per_rev - m_end_encoder;
+                        m_end_tire_encoder = m_encoder_ticks_per_rev - m_end_tire_encoder;
                     }
                     else
                     {
@@ -361,14 +361,16 @@ namespace TeldeRa
                         ScanningError?.Invoke((int)m_sensor_index, ErrorCodes.BUFFERS_EXCEEDED);
                     }
                     // The pause gives the acquisition side a moment to finish, before the buffers
-                    // are returned to the sensor for reuse.
+                    // are returned to the sensor for reuse: all of them where a static encoder or an
+                    // overrun cancelled its queue, only the scan's own after a timeout or a cancel.
                     Thread.Sleep(100);
-                    m_scan_buffers.Clear();
-                    var buffer_count = m_xy_buffers.Count;
+                    var returned = wait_cancelled == false || m_cancelled ? m_scan_buffers : m_xy_buffers;
+                    var buffer_count = returned.Count;
                     for (int i = 0; i < buffer_count; ++i)
                     {
-                        m_sensor.AddXYBufferCallback(m_xy_buffers[i]);
+                        m_sensor.AddXYBufferCallback(returned[i]);
                     }
+                    m_scan_buffers.Clear();
                 }
                 else
                 {

@@ -169,6 +169,33 @@ namespace TeldeRa.Tests
             }
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AReverseScanFromAPositiveCountTakesOneRevolution(bool unregistered)
+        {
+            // A staircase over the revolution: each column holds the step of its own encoder count,
+            // and a column interpolated between steps shows.
+            HighSpeedSensorManaged.Surface = (count, x) => (count % 4000 + 4000) % 4000 / 400 * 1000;
+            string settings = Settings("", "Bottom_IP=127.0.0.10", "ExposureTime=0.002");
+            Assert.True(unregistered ? Start<UnregisteredSensor>(settings) : Start<BytewiseSensor>(settings));
+            Func<int> encoder = () =>
+            {
+                m_manager.SendNextRealtime();
+                lock (m_profiles) { return m_profiles.Count == 0 ? -1 : m_profiles[m_profiles.Count - 1][1]; }
+            };
+            // The tire turns forward past count 1200, then back, so the scan starts at a positive count.
+            Assert.True(WaitFor(() => encoder() >= 1200));
+            int turned = encoder();
+            HighSpeedSensorManaged.TicksPerProfile = -4;
+            Assert.True(WaitFor(() => encoder() < turned));
+            float* data = Scan().GetScanData(0).GetDataArray();
+            for (int t = 0; t < 19; t++)
+            {
+                Assert.Equal(Enumerable.Range(0, 1000).Select(k => (float)(k / 100 * 1000)), Enumerable.Range(0, 1000).Select(k => data[t * 1000 + k]).OrderBy(v => v));
+            }
+        }
+
         [Fact]
         public void SendsOneLiveProfilePerSensor()
         {
@@ -354,6 +381,9 @@ namespace TeldeRa.Tests
             Assert.True(m_manager.ErrorOccurred);
             Assert.Contains(status, m_log.ToString());
             Assert.Empty(m_scans);
+            // The sensor goes on streaming after the fault.
+            var stamp = m_manager.m_sensors[0].GetProfileTimeStamp();
+            Assert.True(WaitFor(() => m_manager.m_sensors[0].GetProfileTimeStamp() != stamp));
         }
     }
 }
