@@ -279,7 +279,7 @@ namespace TeldeRa
             double profile_ratio = m_exposure_time * (double)m_profiles_per_block / ((double)(encoder_diff) / (double)m_encoder_ticks_per_rev);
 
             // Integer division inside: a step below the encoder divisor makes the divisor zero and
-            // throws.
+            // the ratio infinity.
             double tick_ratio = (double)m_profiles_per_block / (encoder_diff / m_encoder_divisor);
 
 

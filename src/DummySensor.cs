@@ -56,6 +56,7 @@ namespace TeldeRa
         public void Deinit()
         {
             NotClosing = false;
+            m_timer?.Dispose();
             ScanEvent.Set();
             m_processing_thread.Join(1000);
         }
@@ -298,14 +299,14 @@ namespace TeldeRa
                         int temp_index = (temp_scan_count + j * temp_scans);
                         float temp_point = scan_data[temp_index];
                         // float.MaxValue marks an empty cell; such tracks are skipped, so the
-                        // column count records how many tracks held data.
+                        // points are packed and the column count records how many tracks held data.
                         if (temp_point != float.MaxValue)
                         {
-                            valid_counter++;
-                            temp_buffer.y(temp_counter)[j] = (int)temp_point;
+                            temp_buffer.y(temp_counter)[valid_counter] = (int)temp_point;
                             // X is rebuilt from the first-track offset Y1 plus the track pitch, so
                             // each point lands back at its track's lateral position.
-                            temp_buffer.x(temp_counter)[j] = (int)(Y1 + track_spacing * (double)j);
+                            temp_buffer.x(temp_counter)[valid_counter] = (int)(Y1 + track_spacing * (double)j);
+                            valid_counter++;
                         }
 
                     }
@@ -318,7 +319,10 @@ namespace TeldeRa
 
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Logger.Log.LogError("Error repacking the stored scan of the " + m_sensor_index + " sensor", ex.StackTrace);
+            }
             buffers.Add(temp_buffer);
             // This replaces the num_buffers-sized array made above; the replay queue length is the
             // number of blocks, not num_buffers.
@@ -361,7 +365,7 @@ namespace TeldeRa
             double profile_ratio = (m_exposure_time * 100.0) / ((double)(encoder_diff) / (double)m_encoder_ticks_per_rev);
 
             // Inner division is integer, so a step smaller than the encoder divisor gives zero and
-            // the division by it throws.
+            // the ratio is infinity.
             double tick_ratio =  100.0 / (encoder_diff / m_encoder_divisor);
 
 
