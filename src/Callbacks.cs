@@ -1,6 +1,5 @@
 using ScanDataLib;
 using System;
-using ScanDataLib;
 
 namespace TeldeRa
 {
