@@ -425,21 +425,21 @@ namespace TeldeRa
                     {
                         error = Enum.GetName(typeof(SensorAttributes.SensorLocationIndex), m_sensor_index) + " sensor scan timed out!";
                         Logger.Log.LogMessage(error, DateTime.Now);
-                        ScanningError?.Invoke((int)m_sensor_index, "05");
+                        ScanningError?.Invoke((int)m_sensor_index, ErrorCodes.SCAN_TIMED_OUT);
                         m_event_manager.AddEvent(Util.Util.EventCategory.ERROR, Util.Util.StatusCode.SENSOR_TIMEOUT_ERROR, error, true);
                     }
                     else if (m_static_encoder)
                     {
                         error = "Static encoder reading from " + Enum.GetName(typeof(SensorAttributes.SensorLocationIndex), m_sensor_index) + " sensor.";
                         Logger.Log.LogMessage(error, DateTime.Now);
-                        ScanningError?.Invoke((int)m_sensor_index, "08");
+                        ScanningError?.Invoke((int)m_sensor_index, ErrorCodes.STATIC_ENCODER);
                         m_event_manager.AddEvent(Util.Util.EventCategory.ERROR, Util.Util.StatusCode.SENSOR_STATIC_ENCODER, error, true);
                     }
                     else if (m_buffers_exceeded)
                     {
                         error = "Exceeded number of scan buffers from " + Enum.GetName(typeof(SensorAttributes.SensorLocationIndex), m_sensor_index) + " sensor.";
                         Logger.Log.LogMessage(error, DateTime.Now);
-                        ScanningError?.Invoke((int)m_sensor_index, "09");
+                        ScanningError?.Invoke((int)m_sensor_index, ErrorCodes.BUFFERS_EXCEEDED);
                         m_event_manager.AddEvent(Util.Util.EventCategory.ERROR, Util.Util.StatusCode.SENSOR_SCAN_BUFFER_EXCEEDED, error, true);
                     }
 

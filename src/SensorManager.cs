@@ -314,7 +314,7 @@ namespace TeldeRa
                     {
                         status_desc = "Error connecting to Sensor at IPAddress: " + entry.Value;
                         Logger.Log.LogError(status_desc, e.StackTrace);
-                        Error(sensor_index, "04");
+                        Error(sensor_index, ErrorCodes.SENSOR_INIT_FAILED);
                         m_sensors[sensor_index] = null;
                         Interlocked.Increment(ref null_count);
                     }
@@ -374,7 +374,7 @@ namespace TeldeRa
                                 // until Connectivity is called again.
                                 if (Math.Abs((DateTime.Now - m_sensors[i].GetProfileTimeStamp()).TotalMilliseconds) > m_settings.SensorDisconnectTimeout)
                                 {
-                                    Error?.Invoke(i, "03");
+                                    Error?.Invoke(i, ErrorCodes.SENSOR_CONNECTION_LOST);
                                     m_event_manager.AddEvent(EventCategory.HARDWARE, StatusCode.ERROR, "Sensor_" + i + " Connection Lost", true);
                                     m_connected = false;
                                 }

@@ -9,7 +9,7 @@ namespace TeldeRa
         public const int SENSOR_BOARD_CONNECTION_FAILED     = 402;
         /// <summary>
         /// The string codes are the ones passed to the error callbacks. The integer codes are not
-        /// used by the sensor callbacks shown.
+        /// passed to them.
         /// </summary>
         public const string SENSOR_CONNECTION_LOST          = "03";
         public const string SENSOR_INIT_FAILED              = "04";
