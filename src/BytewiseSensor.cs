@@ -405,7 +405,7 @@ namespace TeldeRa
         {
             while (NotClosing)
             {
-                ScanEvent.WaitOne(-1);
+                ScanEvent.WaitOne(Timeout.Infinite);
                 // Deinit sets the start event to wake this thread, so the closing flag is checked
                 // again before starting a scan.
                 if (!NotClosing)

@@ -216,7 +216,7 @@ namespace TeldeRa
             while (NotClosing)
             {
                 //wait for event
-                ScanEvent.WaitOne(-1);
+                ScanEvent.WaitOne(Timeout.Infinite);
                 // Deinit sets the event to wake this thread, so the closing flag must be checked
                 // again after the wait or a shutdown would run one more fake scan.
                 if (!NotClosing)
@@ -362,11 +362,11 @@ namespace TeldeRa
 
             // Seconds of exposure across a 100-profile block divided by the fraction of a
             // revolution covered by the step.
-            double profile_ratio = (m_exposure_time * 100.0) / ((double)(encoder_diff) / (double)m_encoder_ticks_per_rev);
+            double profile_ratio = (m_exposure_time * m_profiles_per_block) / ((double)(encoder_diff) / (double)m_encoder_ticks_per_rev);
 
             // Inner division is integer, so a step smaller than the encoder divisor gives zero and
             // the ratio is infinity.
-            double tick_ratio =  100.0 / (encoder_diff / m_encoder_divisor);
+            double tick_ratio = (double)m_profiles_per_block / (encoder_diff / m_encoder_divisor);
 
 
 
