@@ -224,8 +224,7 @@ namespace TeldeRa
             offset_matrix.OffsetX = x_encoder;
             offset_matrix.OffsetY = y_encoder;
 
-            Matrix temp = m_registration * offset_matrix;
-            m_registration_motors = temp;
+            m_registration_motors = m_registration * offset_matrix;
         }
 
         public int SerialNumber { get; set; }
@@ -469,24 +468,22 @@ namespace TeldeRa
 
                 }
 
-                double min_transform = m_min_location;
-                double max_transform = m_max_location;
                 var transform = RegistrationMotorMatrix;
                 // The radial sensor's axes are swapped, so the swap matrix is applied last to put
                 // track position on X.
                 if (m_sensor_index == SensorAttributes.SensorLocationIndex.Radial)
                 {
                     Matrix swap = new Matrix(0, 1, 1, 0, 0, 0);
-                    transform = new Matrix(1, 0, 0, 1, 0, 0) * transform * swap;
+                    transform = transform * swap;
 
                 }
 
                 // Min/max of the transformed ends because the transform may mirror X, making the
                 // configured minimum the larger value.
-                var min_x_transformed = Math.Min(transform.Transform(new Point(min_transform, 0)).X,
-                    transform.Transform(new Point(max_transform, 0)).X);
-                var max_x_transformed = Math.Max(transform.Transform(new Point(min_transform, 0)).X,
-                    transform.Transform(new Point(max_transform, 0)).X);
+                var min_x_transformed = Math.Min(transform.Transform(new Point(m_min_location, 0)).X,
+                    transform.Transform(new Point(m_max_location, 0)).X);
+                var max_x_transformed = Math.Max(transform.Transform(new Point(m_min_location, 0)).X,
+                    transform.Transform(new Point(m_max_location, 0)).X);
 
                 ScanData scan_data = new ScanData(num_profiles, m_num_tracks, 0, 360.0, min_x_transformed, max_x_transformed, SerialNumber, (int)m_sensor_index, transform);
                 float* temp_data = scan_data.GetDataArray();
@@ -528,7 +525,7 @@ namespace TeldeRa
 
                             // Track index from the lateral distance over the pitch; e.g. 9040
                             // units past the minimum at pitch 904 is track 10.
-                            int track_num = (int)((int)((x_trans - min_x_transformed) / m_track_spacing));
+                            int track_num = (int)((x_trans - min_x_transformed) / m_track_spacing);
 
 
                             // Flips the track order; a point at the minimum maps to the last track.

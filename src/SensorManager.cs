@@ -173,7 +173,7 @@ namespace TeldeRa
                         try
                         {
                             //Carefully parse and get the settings for the sensor locations
-                            var s_value = entry.Value.ToString();
+                            var s_value = entry.Value;
                             IPAddress address;
                             // A value containing a dot is read as an address, and the location
                             // name is the key text before the first underscore. A key with no
@@ -186,7 +186,7 @@ namespace TeldeRa
                                     //Uh-oh
                                     continue;
                                 }
-                                var s_key = entry.Key.ToString();
+                                var s_key = entry.Key;
                                 int index = s_key.IndexOf("_");
                                 s_key = s_key.Substring(0, index).ToUpper();
                                 // Dictionary.Add throws on a duplicate location, which is caught
@@ -195,10 +195,9 @@ namespace TeldeRa
                             }
                             else
                             {
-                                var s_key = entry.Key.ToString();
+                                var s_key = entry.Key;
                                 int index = s_key.IndexOf("_");
                                 string key = s_key.Substring(0, index).ToUpper();
-                                s_value = entry.Value.ToString();
                                 // Otherwise the key prefix is the address and the value picks the
                                 // location: 0 is BOTTOM, 1 is TOP and anything else is RADIAL. A
                                 // non-numeric value throws and fails the whole lookup.

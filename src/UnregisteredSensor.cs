@@ -155,8 +155,7 @@ namespace TeldeRa
             // The processing thread is started before the buffers are queued and Run is called, so
             // it is already waiting on ScanEvent when data arrives.
             m_processing_thread.Start();
-            var use = m_xy_buffers.Count;
-            for (int i = 0; i < use; ++i)
+            for (int i = 0; i < m_xy_buffers.Count; ++i)
             {
                 m_sensor.AddXYBufferCallback(m_xy_buffers[i]);
             }
@@ -365,8 +364,7 @@ namespace TeldeRa
                     // overrun cancelled its queue, only the scan's own after a timeout or a cancel.
                     Thread.Sleep(100);
                     var returned = wait_cancelled == false || m_cancelled ? m_scan_buffers : m_xy_buffers;
-                    var buffer_count = returned.Count;
-                    for (int i = 0; i < buffer_count; ++i)
+                    for (int i = 0; i < returned.Count; ++i)
                     {
                         m_sensor.AddXYBufferCallback(returned[i]);
                     }
@@ -382,10 +380,8 @@ namespace TeldeRa
                     {
                         num_profiles += buffer.getProfiles();
                     }
-                    double min_profile_num = m_min_location;
-                    double max_profile_num = m_max_location;
-                    double fov_range_min = Math.Min(new System.Windows.Point(min_profile_num,0).X, new System.Windows.Point(max_profile_num,0).X);
-                    double fov_range_max = Math.Max(new System.Windows.Point(min_profile_num, 0).X, new System.Windows.Point(max_profile_num, 0).X);
+                    double fov_range_min = Math.Min(m_min_location, m_max_location);
+                    double fov_range_max = Math.Max(m_min_location, m_max_location);
                     var scan = new ScanData(num_profiles, m_num_tracks, 0, m_end_tire_encoder, fov_range_min, fov_range_max, this.SerialNumber, (int)this.GetSensorLocationIndex, Matrix.Identity);
                     float* data = scan.GetDataArray();
                     var enc = new List<int>();
@@ -449,8 +445,7 @@ namespace TeldeRa
 
                     ScanDone(scan, enc.ToArray());
                     m_scan_buffers.Clear();
-                    var use = m_xy_buffers.Count;
-                    for (int i = 0; i < use; ++i)
+                    for (int i = 0; i < m_xy_buffers.Count; ++i)
                     {
                         m_sensor.AddXYBufferCallback(m_xy_buffers[i]);
 
