@@ -495,7 +495,7 @@ namespace TeldeRa
                     temp_data[i] = float.MaxValue;
                 }
 
-                int* temp_I = (int*)Marshal.AllocHGlobal(4 * m_num_tracks);
+                int* samples_at_track = (int*)Marshal.AllocHGlobal(4 * m_num_tracks);
 
                 int profile_counter = 0; //This number will eventually be equal to num_profiles
                 foreach (HighSpeedXYBufferManagedCallback buffer in m_scan_buffers)
@@ -515,7 +515,7 @@ namespace TeldeRa
 
                         for (int j2 = 0; j2 < m_num_tracks; j2++)
                         {
-                            temp_I[j2] = 0;
+                            samples_at_track[j2] = 0;
                         }
 
 
@@ -544,14 +544,14 @@ namespace TeldeRa
                                 temp_data[(track_num * num_profiles) + profile_counter] += (float)y_trans;
                             }
 
-                            temp_I[track_num]++;
+                            samples_at_track[track_num]++;
 
 
                         }
 
                         for (int j = 0; j < m_num_tracks; j++)
                         {
-                            if (temp_I[j] != 0) { temp_data[(j * num_profiles) + profile_counter] /= temp_I[j]; }
+                            if (samples_at_track[j] != 0) { temp_data[(j * num_profiles) + profile_counter] /= samples_at_track[j]; }
                         }
 
 
@@ -559,7 +559,7 @@ namespace TeldeRa
                     }
                 }
 
-                Marshal.FreeHGlobal((IntPtr)temp_I);
+                Marshal.FreeHGlobal((IntPtr)samples_at_track);
 
                 ScanDone(scan_data, encoder_values.ToArray());
                 // The end of the scan cancelled the driver's queue, so every allocated buffer goes

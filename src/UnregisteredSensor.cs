@@ -19,7 +19,7 @@ namespace TeldeRa
     /// </summary>
     public class UnregisteredSensor : BytewiseSensor
     {
-        private bool m_calibration_file_exixts;
+        private bool m_calibration_file_exists;
         private string m_sensor_camera_serial = string.Empty;
         private int m_encoder_for_direction;
 
@@ -113,7 +113,7 @@ namespace TeldeRa
             // serial. Otherwise it is tried again after InitSensor.
             if (File.Exists("Fast6CameraCalibration" + m_sensor_camera_serial + ".txt") && m_sensor_camera_serial != string.Empty)
             {
-                m_calibration_file_exixts = true;
+                m_calibration_file_exists = true;
                 UpdateCalibrationFile();
             }
 
@@ -144,7 +144,7 @@ namespace TeldeRa
             SerialNumber = m_sensor.GetSerialNumber();
 
             //By this point we know serial number
-            if (!m_calibration_file_exixts)
+            if (!m_calibration_file_exists)
             {
                 if (m_sensor_camera_serial != string.Empty)
                 {
@@ -161,16 +161,16 @@ namespace TeldeRa
             }
             m_sensor.Run();
         }
-        public static unsafe void DumpEncoderToText(int m_sensor_index, int scan_direction, int encoder_for_direction, int encoder_reset_count, int end_tire_encoder, int current_encoder_count, int last_encder_count, List<HighSpeedXYBufferManagedCallback> scan_buffers)
+        public static unsafe void DumpEncoderToText(int sensor_index, int scan_direction, int encoder_for_direction, int encoder_reset_count, int end_tire_encoder, int current_encoder_count, int last_encoder_count, List<HighSpeedXYBufferManagedCallback> scan_buffers)
         {
-            using (StreamWriter sw = File.CreateText(string.Format("scan_{0}_encoder_dump_{1}.txt", m_sensor_index, DateTime.Now.Ticks)))
+            using (StreamWriter sw = File.CreateText(string.Format("scan_{0}_encoder_dump_{1}.txt", sensor_index, DateTime.Now.Ticks)))
             {
                 sw.WriteLine(string.Format("ScanDirection {0}", scan_direction));
                 sw.WriteLine(string.Format("Encoder Value Used for direction {0}", encoder_for_direction));
                 sw.WriteLine(string.Format("Encoder Reset count {0}", encoder_reset_count));
                 sw.WriteLine(string.Format("End tire encoder {0}", end_tire_encoder));
                 sw.WriteLine(string.Format("Current Encoder {0}", current_encoder_count));
-                sw.WriteLine(string.Format("Last Encoder {0}", last_encder_count));
+                sw.WriteLine(string.Format("Last Encoder {0}", last_encoder_count));
                 sw.WriteLine();
                 for (int buff = 0; buff < scan_buffers.Count; ++buff)
                 {
@@ -206,9 +206,9 @@ namespace TeldeRa
 
             // Both rates are only used for the live display. An enc that is zero or smaller than
             // the divisor makes the integer denominator 0, and the division gives infinity.
-            double time = (double)m_profiles_per_block / (enc / m_encoder_divisor);
+            double tick_ratio = (double)m_profiles_per_block / (enc / m_encoder_divisor);
 
-            double time3 = m_exposure_time * m_profiles_per_block/ ((double)enc/(double)m_encoder_ticks_per_rev);
+            double profile_ratio = m_exposure_time * m_profiles_per_block/ ((double)enc/(double)m_encoder_ticks_per_rev);
 
             if (Interlocked.Exchange(ref m_send_profile, 0) != 0)
             {
@@ -219,8 +219,8 @@ namespace TeldeRa
                                 buffer.position()[last_profile],
                                 this.RegistrationMotorMatrix,
                                 (int)this.GetSensorLocationIndex,
-                                time,
-                                time3
+                                tick_ratio,
+                                profile_ratio
                                 );
             }
             
