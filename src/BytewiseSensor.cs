@@ -275,7 +275,7 @@ namespace TeldeRa
 
             m_last_tire_encoder = abs_encoder;
 
-            double profile_ratio = m_exposure_time * (double)m_profiles_per_block / ((double)(encoder_diff) / (double)m_encoder_ticks_per_rev);
+            double profile_ratio = m_exposure_time * m_profiles_per_block / ((double)encoder_diff / m_encoder_ticks_per_rev);
 
             // Integer division inside: a step below the encoder divisor makes the divisor zero and
             // the ratio infinity.

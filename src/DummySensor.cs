@@ -305,7 +305,7 @@ namespace TeldeRa
                             temp_buffer.y(temp_counter)[valid_counter] = (int)temp_point;
                             // X is rebuilt from the first-track offset Y1 plus the track pitch, so
                             // each point lands back at its track's lateral position.
-                            temp_buffer.x(temp_counter)[valid_counter] = (int)(Y1 + track_spacing * (double)j);
+                            temp_buffer.x(temp_counter)[valid_counter] = (int)(Y1 + track_spacing * j);
                             valid_counter++;
                         }
 
@@ -330,7 +330,7 @@ namespace TeldeRa
 
             // The first tick comes after exposure * block size * 100 ms (0.0008 * 100 * 100 = 8 ms
             // with defaults); later ticks come every m_profiles_per_block ms.
-            m_timer = new Timer(DataCallbackSimulated, null, (int)(m_exposure_time * (double)m_profiles_per_block * 100), m_profiles_per_block);
+            m_timer = new Timer(DataCallbackSimulated, null, (int)(m_exposure_time * m_profiles_per_block * 100), m_profiles_per_block);
 
             m_continue_processing = true;
         }
@@ -362,7 +362,7 @@ namespace TeldeRa
 
             // Seconds of exposure across a 100-profile block divided by the fraction of a
             // revolution covered by the step.
-            double profile_ratio = (m_exposure_time * m_profiles_per_block) / ((double)(encoder_diff) / (double)m_encoder_ticks_per_rev);
+            double profile_ratio = (m_exposure_time * m_profiles_per_block) / ((double)encoder_diff / m_encoder_ticks_per_rev);
 
             // Inner division is integer, so a step smaller than the encoder divisor gives zero and
             // the ratio is infinity.

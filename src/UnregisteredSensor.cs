@@ -208,7 +208,7 @@ namespace TeldeRa
             // the divisor makes the integer denominator 0, and the division gives infinity.
             double tick_ratio = (double)m_profiles_per_block / (enc / m_encoder_divisor);
 
-            double profile_ratio = m_exposure_time * m_profiles_per_block/ ((double)enc/(double)m_encoder_ticks_per_rev);
+            double profile_ratio = m_exposure_time * m_profiles_per_block/ ((double)enc/m_encoder_ticks_per_rev);
 
             if (Interlocked.Exchange(ref m_send_profile, 0) != 0)
             {
